@@ -252,17 +252,17 @@ namespace PhotoCull {
         var scan = _lib;
         bool move = _rawMove;
         System.Threading.Tasks.Task.Run(() => {
-            PhotoLibrary.CommitProgress cb = (i, total, current) => _window.Dispatcher.BeginInvoke((Action)(() => {
-                double justFinished = total <= 0 ? 1.0 : (i + 1.0) / total;
+            Action<int, int, string> cb = (i, total, current) => _window.Dispatcher.BeginInvoke((Action)(() => {
+                double justFinished = total <= 0 ? 1.0 : (double)i / total;
                 _modalProgress.Value = Math.Max(0, Math.Min(1, justFinished));
-                _modalProgressText.Text = "正在处理 " + (i + 1) + " / " + total + "（当前：" + current + "）";
+                _modalProgressText.Text = "正在处理 " + i + " / " + total + "（当前：" + current + "）";
             }));
             string batchFolder = batchName;
             string doneDir = Path.Combine(_folder, "done");
             if (!string.IsNullOrEmpty(batchFolder)) doneDir = Path.Combine(doneDir, batchFolder);
             CommitSummary summary = null;
             Exception fatal = null;
-            try { summary = PhotoLibrary.Commit(scan, move, cb, batchFolder, archiveJpg); }
+            try { summary = PhotoLibrary.Commit(scan, selected, move, archiveJpg, batchFolder, cb); }
             catch (Exception ex) { fatal = ex; AppLog.Error("commit:" + _folder + " -> " + doneDir, ex); }
             _window.Dispatcher.BeginInvoke((Action)(() => {
                 if (fatal != null) {

@@ -84,7 +84,7 @@ namespace PhotoCull
                         if (IsCurrentPath(path))
                         {
                             StageSlot centerSlot = GetCenterSlot();
-                            if (centerSlot != null && UpdateCenterSource(centerSlot, forceResets: false))
+                            if (centerSlot != null && UpdateCenterSource(centerSlot, allowResize: false))
                             {
                                 ApplyZoomTransforms(centerSlot);
                             }
@@ -177,7 +177,7 @@ namespace PhotoCull
                 {
                     if (stageSlot.Role == SlotRole.Center)
                     {
-                        if (UpdateCenterSource(stageSlot, forceResets: true))
+                        if (UpdateCenterSource(stageSlot, allowResize: true))
                         {
                             ApplyZoomTransforms(stageSlot);
                         }

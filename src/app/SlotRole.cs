@@ -1,0 +1,17 @@
+namespace PhotoCull.Services
+{
+    // 舞台槽位的 Role（BuildStage 里 i - 2）：中间主图为 0
+    public static class SlotRole
+    {
+        public const int Center = 0;
+    }
+}
+
+namespace PhotoCull
+{
+    // 同上：中间主图的 Role
+    public static class CenterRole
+    {
+        public const int CenterPhoto = 0;
+    }
+}
