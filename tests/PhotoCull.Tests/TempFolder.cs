@@ -13,7 +13,7 @@ namespace PhotoCull.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(Home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(Home, "data"));
-            AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(Home, true); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += delegate { try { Directory.Delete(Home, true); } catch { } };
         }
 
         public readonly string Path = System.IO.Path.Combine(Home, Guid.NewGuid().ToString("N"));
