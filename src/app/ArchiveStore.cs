@@ -152,6 +152,7 @@ namespace PhotoCull
                 }
                 var list = new List<string>(exceptions);
                 list.Sort(StringComparer.CurrentCultureIgnoreCase);
+                if (File.Exists(file)) File.SetAttributes(file, FileAttributes.Normal);
                 File.WriteAllLines(file, list.ToArray(), new System.Text.UTF8Encoding(false));
                 File.SetAttributes(file, File.GetAttributes(file) | FileAttributes.Hidden);
             }

@@ -61,6 +61,7 @@ namespace PhotoCull
                     list.Add(kv.Key + "=" + kv.Value);
                 }
                 list.Sort(StringComparer.CurrentCultureIgnoreCase);
+                if (File.Exists(file)) File.SetAttributes(file, FileAttributes.Normal);
                 File.WriteAllLines(file, list.ToArray(), new System.Text.UTF8Encoding(false));
                 File.SetAttributes(file, File.GetAttributes(file) | FileAttributes.Hidden);
             }
