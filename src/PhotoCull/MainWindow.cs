@@ -448,6 +448,7 @@ namespace PhotoCull
                         // 旋转到显示方向
                         int o = ImageLoader.GetOrientation(path);
                         bool swap = o >= 5 && o <= 8;
+                        if (ImageLoader.GetManualRotation(path) % 180 == 90) swap = !swap;
                         width = swap ? ph : pw;
                     }
                 }

@@ -92,7 +92,7 @@ namespace PhotoCull
                 // Apply the file's own orientation tag to the embedded thumbnail.
                 bool found;
                 int o = GetOrientation(path, out found);
-                return ApplyOrientation(bmp, found ? o : 1);
+                return ApplyManualRotation(ApplyOrientation(bmp, found ? o : 1), path);
             }
             catch (Exception ex)
             {
