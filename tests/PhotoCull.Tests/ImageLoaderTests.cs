@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -29,6 +30,12 @@ namespace PhotoCull.Tests
                 Assert.StartsWith(Path.Combine(TempFolder.Home, "data", "PhotoCull", "rawpreviews"), preview);
                 Assert.Equal(large, File.ReadAllBytes(preview));
                 Assert.Equal(preview, ImageLoader.GetCachedRawPreviewFile(raw));
+
+                // 预览 JPEG 的 EXIF 里带着缩略图（RAF、RW2）：取整张预览，不在缩略图的结束标记处截断
+                byte[] outer = Jpeg(20000);
+                Array.Copy(Jpeg(5000), 0, outer, 100, 5000);
+                string nested = t.File("D.RAF", new byte[300].Concat(outer).Concat(new byte[50]).ToArray());
+                Assert.Equal(outer, File.ReadAllBytes(ImageLoader.GetRawPreviewFile(nested)));
             }
         }
 

@@ -565,9 +565,12 @@ namespace PhotoCull
                 if (data[p] == 0xFF && data[p + 1] == 0xD8 && data[p + 2] == 0xFF)
                 {
                     int stop = -1;
+                    // Previews whose EXIF carries a thumbnail (RAF, RW2) nest a second SOI/EOI pair.
+                    int depth = 0;
                     for (int k = p + 3; k + 1 < data.Length; k++)
                     {
-                        if (data[k] == 0xFF && data[k + 1] == 0xD9) { stop = k; break; }
+                        if (data[k] == 0xFF && data[k + 1] == 0xD8) depth++;
+                        else if (data[k] == 0xFF && data[k + 1] == 0xD9) { if (depth == 0) { stop = k; break; } depth--; }
                     }
                     if (stop > 0)
                     {
