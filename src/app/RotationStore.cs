@@ -21,7 +21,7 @@ namespace PhotoCull
                 for (int i = 0; i < lines.Length; i++)
                 {
                     string raw = lines[i];
-                    int eq = raw.IndexOf('=');
+                    int eq = raw.LastIndexOf('='); // 文件名里可能有 =，角度在最后一个 = 之后
                     if (eq <= 0) continue;
                     string key = raw.Substring(0, eq).Trim();
                     string val = raw.Substring(eq + 1).Trim();

@@ -12,12 +12,13 @@ namespace PhotoCull.Tests
         {
             using (var t = new TempFolder())
             {
-                RotationStore.Write(t.Path, new Dictionary<string, int> { { "A", 90 }, { "B", 180 }, { "C", 270 }, { "D", 45 }, { "E", 0 } });
+                RotationStore.Write(t.Path, new Dictionary<string, int> { { "A", 90 }, { "B", 180 }, { "C", 270 }, { "D", 45 }, { "E", 0 }, { "f=2.8", 90 } });
                 File.AppendAllText(Path.Combine(t.Path, RotationStore.FileName), "F=-90\nG=360\nH=abc\nbroken\n");
 
                 Dictionary<string, int> read = RotationStore.Read(t.Path);
 
-                Assert.Equal(4, read.Count);
+                Assert.Equal(5, read.Count);
+                Assert.Equal(90, read["f=2.8"]);
                 Assert.Equal(90, read["a"]);
                 Assert.Equal(180, read["B"]);
                 Assert.Equal(270, read["C"]);
