@@ -293,7 +293,8 @@ namespace PhotoCull {
             ApplyManualRotations();
             RebuildView(keepBase, false);
         } else {
-            for (int i = 0; i < selected.Count; i++) selected[i].Selected = false;
+            // 归档文件夹都建不了时什么也没归档：保留选择，可以换个批次名再试
+            if (!summary.DoneFolderFailed) for (int i = 0; i < selected.Count; i++) selected[i].Selected = false;
             UpdateTop();
         }
         var detail = new System.Text.StringBuilder();
