@@ -38,6 +38,7 @@ namespace PhotoCull
                 {
                     try
                     {
+                        if (ResolveArg(target) == null) return; // 对话框里手输了不存在的名字
                         var main = new MainWindowController(target);
                         app.MainWindow = main.Window;
                         main.Window.Closed += delegate { app.Shutdown(); };
