@@ -569,7 +569,7 @@ namespace PhotoCull
                     int depth = 0;
                     for (int k = p + 3; k + 1 < data.Length; k++)
                     {
-                        if (data[k] == 0xFF && data[k + 1] == 0xD8) depth++;
+                        if (data[k] == 0xFF && data[k + 1] == 0xD8 && k + 2 < data.Length && data[k + 2] == 0xFF) depth++;
                         else if (data[k] == 0xFF && data[k + 1] == 0xD9) { if (depth == 0) { stop = k; break; } depth--; }
                     }
                     if (stop > 0)
