@@ -36,6 +36,7 @@ namespace PhotoCull
                     return;
                 }
                 _fullLoading = true;
+                _fullBitmap = null; // 旧图属于别的路径，不能挂到新路径名下
                 _fullPath = path;
             }
             int generation = _folderGeneration;
