@@ -367,7 +367,7 @@ namespace PhotoCull {
         var xform = _selectedSheet.RenderTransform as System.Windows.Media.TranslateTransform;
         if (xform != null) {
             xform.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty, null);
-            xform.Y = MainWindowController.FilmCurrentY;
+            xform.Y = -24;
             var slide = new System.Windows.Media.Animation.DoubleAnimation(
                 0, TimeSpan.FromMilliseconds(200))
             {

@@ -473,7 +473,7 @@ namespace PhotoCull
 			                badge.Background = AccentBrush;
 			                badge.HorizontalAlignment = HorizontalAlignment.Right;
 			                badge.VerticalAlignment = VerticalAlignment.Top;
-			                badge.Margin = new Thickness(0, FilmSelectedY, FilmSelectedY, 0);
+			                badge.Margin = new Thickness(0, -12, -12, 0);
 			                badge.Visibility = Visibility.Collapsed;
 			                badge.IsHitTestVisible = false;
 			                var check = new TextBlock();
@@ -643,7 +643,7 @@ namespace PhotoCull
 			        {
 			            if (stageWidth < 20 || stageHeight < 20) return;
 			            double maxW = stageWidth * 0.4;
-			            double maxH = stageHeight * ZoomBoxWidth;
+			            double maxH = stageHeight * 0.82;
 			            double pw = 3;
 			            double ph = 2;
 			            if (bitmap != null)

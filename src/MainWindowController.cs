@@ -224,7 +224,7 @@ namespace PhotoCull
             _window.MinWidth = Math.Min(960, _window.Width);
             _window.MinHeight = Math.Min(640, _window.Height);
             _window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            _window.Background = new SolidColorBrush(Color.FromRgb(11, FilmWindowRadius, 15));
+            _window.Background = new SolidColorBrush(Color.FromRgb(11, 12, 15));
             _window.SourceInitialized += OnSourceInitialized;
             _window.Closing += OnClosing;
             _window.PreviewKeyDown += OnKeyDown;
