@@ -465,8 +465,8 @@ namespace PhotoCull
             {
                 PhotoItem photoItem = _viewPhotos[i];
                 Grid grid = new Grid();
-                grid.Width = 84.0;
-                grid.Height = 84.0;
+                grid.Width = FilmThumbSize;
+                grid.Height = FilmThumbSize;
                 grid.Background = Brushes.Transparent;
                 grid.Cursor = Cursors.Hand;
                 grid.ToolTip = photoItem.FileName;
@@ -788,8 +788,8 @@ namespace PhotoCull
                 return;
             }
             double horizontalOffset = _filmScroll.HorizontalOffset;
-            int first = (int)Math.Floor((horizontalOffset - _filmPad) / 64.0) - 2;
-            int last = (int)Math.Ceiling((horizontalOffset + viewportWidth - _filmPad) / 64.0) + 2;
+            int first = (int)Math.Floor((horizontalOffset - _filmPad) / FilmStep) - 2;
+            int last = (int)Math.Ceiling((horizontalOffset + viewportWidth - _filmPad) / FilmStep) + 2;
             if (first < 0)
             {
                 first = 0;

@@ -13,6 +13,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using PhotoCull.Services;
 
 namespace PhotoCull
 			{
@@ -323,7 +324,7 @@ namespace PhotoCull
 			        private int SidePhotoIndex(int role)
 			        {
 			            if (_viewPhotos.Count == 0) return -1;
-			            if (role == 0) return _currentIndex;
+			            if (role == SlotRole.Center) return _currentIndex;
 			            if (_tempArchivedBase == null)
 			            {
 			                // 激活下标在 _activeIndices 里按顺序排列，上一位/下一位就是相邻元素
@@ -533,7 +534,7 @@ namespace PhotoCull
 			                slot.Selection = selection;
 			                slot.Badge = badge;
 			                slot.ArchiveBadge = archiveBadge;
-			                if (slot.Role != 0) RenderOptions.SetBitmapScalingMode(frame, BitmapScalingMode.LowQuality);
+			                if (slot.Role != SlotRole.Center) RenderOptions.SetBitmapScalingMode(frame, BitmapScalingMode.LowQuality);
 
 			                root.MouseLeftButtonDown += delegate(object sender, MouseButtonEventArgs e) { OnSlotMouseDown(slot, e); };
 			                root.MouseMove += delegate(object sender, MouseEventArgs e) { OnSlotMouseMove(slot, e); };
@@ -565,7 +566,7 @@ namespace PhotoCull
 			            for (int i = 0; i < _slots.Count; i++)
 			            {
 			                StageSlot slot = _slots[i];
-			                int idx = slot.Role == 0 ? _currentIndex : SidePhotoIndex(slot.Role);
+			                int idx = slot.Role == SlotRole.Center ? _currentIndex : SidePhotoIndex(slot.Role);
 			                if (idx < 0 || idx >= _viewPhotos.Count)
 			                {
 			                    slot.PhotoIndex = -1;
@@ -580,7 +581,7 @@ namespace PhotoCull
 			                PhotoItem p = _viewPhotos[idx];
 			                string oldPath = slot.Path;
 			                slot.Path = p.JpgPath;
-			                bool center = slot.Role == 0;
+			                bool center = slot.Role == SlotRole.Center;
 			                BitmapSource bmp = GetBestAvailable(p.JpgPath);
 			                if (center) RequestHires(p.JpgPath);
 			                if (!center)
@@ -620,7 +621,7 @@ namespace PhotoCull
 			                else opacity = near ? 0.58 : 0.32;
 			                double blurRadius = center ? 0 : (near ? 6 : 11);
 			                double offsetX;
-			                if (slot.Role == 0) offsetX = 0;
+			                if (slot.Role == SlotRole.Center) offsetX = 0;
 			                else if (near) offsetX = 0.3 * stageW * Math.Sign(slot.Role);
 			                else offsetX = 0.46 * stageW * Math.Sign(slot.Role);
 
@@ -655,7 +656,7 @@ namespace PhotoCull
 			            if (ph < 1) ph = 1;
 
 			            double w, h;
-			            double ratio = slot.Role == 0 && _zoomMode ? FrameRatioValue(_zoomFrameRatio) : 0;
+			            double ratio = slot.Role == SlotRole.Center && _zoomMode ? FrameRatioValue(_zoomFrameRatio) : 0;
 			            if (ratio > 0)
 			            {
 			                if (maxW / maxH > ratio) { h = maxH; w = maxH * ratio; }

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
+using PhotoCull.Services;
 using FormsDialog = System.Windows.Forms.FolderBrowserDialog;
 using FormsDialogResult = System.Windows.Forms.DialogResult;
 using WinKey = System.Windows.Input.Key;
@@ -369,7 +370,7 @@ namespace PhotoCull
 
         private bool UpdateCenterSource(MainWindowController.StageSlot center, bool allowResize)
         {
-            if (center == null || center.Role != CenterRole.CenterPhoto) return false;
+            if (center == null || center.Role != SlotRole.Center) return false;
             if (center.PhotoIndex < 0 || center.PhotoIndex >= _viewPhotos.Count) return false;
             string path = _viewPhotos[center.PhotoIndex].JpgPath;
             BitmapSource preview = GetCachedPreview(path);
@@ -379,12 +380,12 @@ namespace PhotoCull
 
             double displayed = DisplayedImageWidth(center);
             BitmapSource src;
-            if (full != null && displayed > 4000) src = full;
+            if (full != null && displayed > HiresWidth) src = full;
             else if (hires != null && (preview == null || displayed > preview.PixelWidth)) src = hires;
             else src = preview != null ? preview : (hires != null ? hires : full);
 
             // 放大到超过 hires 真实像素时，请求原图
-            if (displayed > 4000) RequestFull(path);
+            if (displayed > HiresWidth) RequestFull(path);
             else if (preview == null || displayed > preview.PixelWidth) RequestHires(path);
 
             bool changed = false;

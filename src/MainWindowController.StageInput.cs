@@ -8,6 +8,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
+using PhotoCull.Services;
 
 
 namespace PhotoCull
@@ -45,7 +46,7 @@ namespace PhotoCull
             {
                 var s = _slots[i];
                 if (s.PhotoIndex >= 0 && s.PhotoIndex < _viewPhotos.Count)
-                    ApplySlotVisuals(s, s.Role == 0, _viewPhotos[s.PhotoIndex].Selected);
+                    ApplySlotVisuals(s, s.Role == SlotRole.Center, _viewPhotos[s.PhotoIndex].Selected);
             }
         }
 
@@ -165,7 +166,7 @@ namespace PhotoCull
             _frameShift.Y = Math.Max(-maxY, Math.Min(maxY, _frameShift.Y));
         }
 
-        private StageSlot GetCenterSlot() { for (int i = 0; i < _slots.Count; i++) if (_slots[i].Role == 0) return _slots[i]; return null; }
+        private StageSlot GetCenterSlot() { for (int i = 0; i < _slots.Count; i++) if (_slots[i].Role == SlotRole.Center) return _slots[i]; return null; }
 
         private void OnStageWheel(object sender, MouseWheelEventArgs e)
         {
@@ -342,7 +343,7 @@ namespace PhotoCull
             for (int i = 0; i < _slots.Count; i++)
             {
                 StageSlot s = _slots[i];
-                if (s.Role == 0) continue;
+                if (s.Role == SlotRole.Center) continue;
                 Animate(s.Root, UIElement.OpacityProperty, 0.15, milliseconds);
             }
             if (_zoomTotal > 1.4 && _currentIndex >= 0 && _currentIndex < _viewPhotos.Count)
@@ -374,7 +375,7 @@ namespace PhotoCull
             for (int i = 0; i < _slots.Count; i++)
             {
                 StageSlot s = _slots[i];
-                if (s.Role == 0) continue;
+                if (s.Role == SlotRole.Center) continue;
                 double op = Math.Abs(s.Role) == 1 ? 0.58 : 0.32;
                 Animate(s.Root, UIElement.OpacityProperty, op, milliseconds);
             }
@@ -461,7 +462,7 @@ namespace PhotoCull
         {
             if (_committing) return;
             if (e.ChangedButton != MouseButton.Left) return;
-            if (slot.Role == 0 && _zoomMode)
+            if (slot.Role == SlotRole.Center && _zoomMode)
             {
                 if (e.ClickCount >= 2) { ExitZoom(false, 160); e.Handled = true; return; }
                 _panning = true; _panMoved = false;
@@ -482,7 +483,7 @@ namespace PhotoCull
 
         private void OnSlotMouseMove(StageSlot slot, MouseEventArgs e)
         {
-            if (_panning && slot.Role == 0)
+            if (_panning && slot.Role == SlotRole.Center)
             {
                 if (e.LeftButton != MouseButtonState.Pressed) return;
                 Point p = e.GetPosition(_stage);
@@ -509,7 +510,7 @@ namespace PhotoCull
 
         private void OnSlotMouseUp(StageSlot slot, MouseButtonEventArgs e)
         {
-            if (_panning && slot.Role == 0)
+            if (_panning && slot.Role == SlotRole.Center)
             {
                 slot.Root.ReleaseMouseCapture();
                 _panning = false;
@@ -523,7 +524,7 @@ namespace PhotoCull
             _stagePressSlot = null;
             bool click = !_stagePressMoved && (DateTime.UtcNow - _stagePressTime).TotalMilliseconds < 300;
             if (!click) { e.Handled = true; return; }
-            if (slot.Role != 0)
+            if (slot.Role != SlotRole.Center)
             {
                 if (_zoomMode) ExitZoom(false, 200);
                 else if (slot.PhotoIndex >= 0) NavigateToActive(slot.PhotoIndex, true);

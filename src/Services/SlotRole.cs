@@ -6,12 +6,3 @@ namespace PhotoCull.Services
         public const int Center = 0;
     }
 }
-
-namespace PhotoCull
-{
-    // 同上：中间主图的 Role
-    public static class CenterRole
-    {
-        public const int CenterPhoto = 0;
-    }
-}
