@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using PhotoCull.Services;
-using WinForms = System.Windows.Forms;
 
 namespace PhotoCull
 {

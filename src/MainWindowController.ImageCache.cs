@@ -13,10 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using PhotoCull.Services;
-using FormsDialog = System.Windows.Forms.FolderBrowserDialog;
-using FormsDialogResult = System.Windows.Forms.DialogResult;
-using WinKey = System.Windows.Input.Key;
-using WinPoint = System.Windows.Point;
 
 namespace PhotoCull
 {
@@ -133,16 +129,16 @@ namespace PhotoCull
 
         private void FlyToPill(PhotoItem photo)
         {
-            MainWindowController.StageSlot center = GetCenterSlot();
+            StageSlot center = GetCenterSlot();
             if (center == null || photo == null) return;
             BitmapSource src = GetCachedThumb(photo.JpgPath);
             if (src == null) src = GetCachedPreview(photo.JpgPath);
             if (src == null) return;
 
             // 起点：中心卡当前位置
-            WinPoint start = center.Root.TranslatePoint(new WinPoint(center.Root.ActualWidth / 2, center.Root.ActualHeight / 2), _root);
+            Point start = center.Root.TranslatePoint(new Point(center.Root.ActualWidth / 2, center.Root.ActualHeight / 2), _root);
             // 终点：已选 pill 位置
-            WinPoint end = _selectedPill.TranslatePoint(new WinPoint(_selectedPill.ActualWidth / 2, _selectedPill.ActualHeight / 2), _root);
+            Point end = _selectedPill.TranslatePoint(new Point(_selectedPill.ActualWidth / 2, _selectedPill.ActualHeight / 2), _root);
             double size = 56;
             Border fly = new Border { Width = size, Height = size, CornerRadius = new CornerRadius(12), Background = MakeBrush(src, Stretch.UniformToFill), BorderBrush = AccentBrush, BorderThickness = new Thickness(2), IsHitTestVisible = false, Effect = new DropShadowEffect { Color = Colors.Black, BlurRadius = 18, ShadowDepth = 4, Opacity = 0.5 } };
             Canvas.SetLeft(fly, start.X - size / 2);
@@ -151,7 +147,7 @@ namespace PhotoCull
             var translate = new TranslateTransform(0, 0);
             var tg = new TransformGroup();
             tg.Children.Add(scale); tg.Children.Add(translate);
-            fly.RenderTransform = tg; fly.RenderTransformOrigin = new WinPoint(0.5, 0.5);
+            fly.RenderTransform = tg; fly.RenderTransformOrigin = new Point(0.5, 0.5);
             _flyLayer.Children.Add(fly);
 
             DoubleAnimation ax = new DoubleAnimation(end.X - start.X, TimeSpan.FromMilliseconds(420)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
@@ -175,7 +171,7 @@ namespace PhotoCull
             {
                 pillScale = new ScaleTransform(1, 1);
                 _selectedPill.RenderTransform = pillScale;
-                _selectedPill.RenderTransformOrigin = new WinPoint(0.5, 0.5);
+                _selectedPill.RenderTransformOrigin = new Point(0.5, 0.5);
             }
             DoubleAnimation pulse = new DoubleAnimation(1.08, TimeSpan.FromMilliseconds(90)) { AutoReverse = true, EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
             pillScale.BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
@@ -360,7 +356,7 @@ namespace PhotoCull
                     {
                         if (_viewPhotos.Count == 0 || _currentIndex < 0 || _currentIndex >= _viewPhotos.Count) return;
                         if (_viewPhotos[_currentIndex].JpgPath != path) return;
-                        MainWindowController.StageSlot center = GetCenterSlot();
+                        StageSlot center = GetCenterSlot();
                         if (center == null || center.Path != path) return;
                         if (UpdateCenterSource(center, true)) ApplyZoomTransforms(center);
                     });
@@ -368,7 +364,7 @@ namespace PhotoCull
             });
         }
 
-        private bool UpdateCenterSource(MainWindowController.StageSlot center, bool allowResize)
+        private bool UpdateCenterSource(StageSlot center, bool allowResize)
         {
             if (center == null || center.Role != SlotRole.Center) return false;
             if (center.PhotoIndex < 0 || center.PhotoIndex >= _viewPhotos.Count) return false;

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Media.Effects;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace PhotoCull
 {
