@@ -257,12 +257,11 @@ namespace PhotoCull {
                 _modalProgress.Value = Math.Max(0, Math.Min(1, justFinished));
                 _modalProgressText.Text = "正在处理 " + i + " / " + total + "（当前：" + current + "）";
             }));
-            string batchFolder = batchName;
             string doneDir = Path.Combine(_folder, "done");
-            if (!string.IsNullOrEmpty(batchFolder)) doneDir = Path.Combine(doneDir, batchFolder);
+            if (!string.IsNullOrEmpty(batchName)) doneDir = Path.Combine(doneDir, batchName);
             CommitSummary summary = null;
             Exception fatal = null;
-            try { summary = PhotoLibrary.Commit(scan, selected, move, archiveJpg, batchFolder, cb); }
+            try { summary = PhotoLibrary.Commit(scan, selected, move, archiveJpg, batchName, cb); }
             catch (Exception ex) { fatal = ex; AppLog.Error("commit:" + _folder + " -> " + doneDir, ex); }
             _window.Dispatcher.BeginInvoke((Action)(() => {
                 if (fatal != null) {

@@ -56,7 +56,7 @@ namespace PhotoCull
                     if (!stale)
                     {
                         int nativeWidth = GetNativeWidth(path);
-                        int decodePixelWidth = ((nativeWidth > 9000) ? 9000 : 0);
+                        int decodePixelWidth = nativeWidth > 9000 ? 9000 : 0;
                         bitmap = ImageLoader.Load(path, decodePixelWidth);
                     }
                 }
@@ -102,7 +102,7 @@ namespace PhotoCull
             double frameWidth = center.FrameWidth;
             double frameHeight = center.FrameHeight;
             BitmapSource bitmapSource = center.Picture.Source as BitmapSource;
-            double aspect = ((bitmapSource != null && bitmapSource.PixelHeight > 0) ? ((double)bitmapSource.PixelWidth / (double)bitmapSource.PixelHeight) : 1.5);
+            double aspect = bitmapSource != null && bitmapSource.PixelHeight > 0 ? (double)bitmapSource.PixelWidth / bitmapSource.PixelHeight : 1.5;
             return Math.Min(frameWidth, frameHeight * aspect);
         }
         private double DisplayedImageWidth(StageSlot center)
@@ -130,7 +130,7 @@ namespace PhotoCull
             {
                 return 8.0;
             }
-            double zoom = 8.0 * (double)ReferenceWidth(jpgPath) / renderedWidth;
+            double zoom = 8.0 * ReferenceWidth(jpgPath) / renderedWidth;
             zoom = Math.Max(8.0, zoom);
             return Math.Min(400.0, zoom);
         }
@@ -147,7 +147,7 @@ namespace PhotoCull
                 return 0;
             }
             double displayedWidth = renderedWidth * (_zoomMode ? _zoomTotal : 1.0);
-            int percent = (int)Math.Round(displayedWidth / (double)ReferenceWidth(jpgPath) * 100.0);
+            int percent = (int)Math.Round(displayedWidth / ReferenceWidth(jpgPath) * 100.0);
             if (percent > 800)
             {
                 percent = 800;
@@ -173,7 +173,7 @@ namespace PhotoCull
             for (int i = 0; i < _slots.Count; i++)
             {
                 StageSlot stageSlot = _slots[i];
-                if (stageSlot.Path != null && stageSlot.PhotoIndex >= 0 && stageSlot.PhotoIndex < _viewPhotos.Count && !(_viewPhotos[stageSlot.PhotoIndex].JpgPath != stageSlot.Path))
+                if (stageSlot.Path != null && stageSlot.PhotoIndex >= 0 && stageSlot.PhotoIndex < _viewPhotos.Count && _viewPhotos[stageSlot.PhotoIndex].JpgPath == stageSlot.Path)
                 {
                     if (stageSlot.Role == SlotRole.Center)
                     {
@@ -212,7 +212,7 @@ namespace PhotoCull
                 return;
             }
             PhotoItem photoItem = _viewPhotos[_currentIndex];
-            if (!(_backdropPath == photoItem.JpgPath))
+            if (_backdropPath != photoItem.JpgPath)
             {
                 BitmapSource cachedThumb = GetCachedThumb(photoItem.JpgPath);
                 if (cachedThumb == null)
@@ -393,10 +393,9 @@ namespace PhotoCull
                 }
                 if (!ShouldLoadThumb(item))
                 {
-                    FilmItem skipped = item;
                     _window.Dispatcher.BeginInvoke((Action)delegate
                     {
-                        skipped.ThumbRequested = false;
+                        item.ThumbRequested = false;
                     });
                     continue;
                 }
@@ -438,14 +437,12 @@ namespace PhotoCull
                         }
                     }
                 }
-                BitmapSource localBitmap = bitmapSource;
-                FilmItem localItem = item;
                 _window.Dispatcher.BeginInvoke((Action)delegate
                 {
-                    if (localItem.Generation == _generation)
+                    if (item.Generation == _generation)
                     {
-                        localItem.Frame.Background = MakeBrush(localBitmap, Stretch.UniformToFill);
-                        UpdateSelectedGridThumb(jpgPath, localBitmap);
+                        item.Frame.Background = MakeBrush(bitmapSource, Stretch.UniformToFill);
+                        UpdateSelectedGridThumb(jpgPath, bitmapSource);
                         UpdateBackdrop();
                     }
                 });
@@ -579,13 +576,13 @@ namespace PhotoCull
                 _filmCanvas.Width = Math.Max(0.0, _filmScroll.ViewportWidth);
                 return;
             }
-            double contentWidth = FilmThumbSize + (double)(_filmItems.Count - 1) * FilmStep;
+            double contentWidth = FilmThumbSize + (_filmItems.Count - 1) * FilmStep;
             double viewportWidth = _filmScroll.ViewportWidth;
             double pad = Math.Max(36.0, (viewportWidth - contentWidth) / 2.0);
             _filmPad = pad;
             for (int i = 0; i < _filmItems.Count; i++)
             {
-                Canvas.SetLeft(_filmItems[i].Root, pad + (double)i * FilmStep);
+                Canvas.SetLeft(_filmItems[i].Root, pad + i * FilmStep);
             }
             _filmCanvas.Width = Math.Max(viewportWidth, contentWidth + pad * 2.0);
             double maxOffset = Math.Max(0.0, _filmCanvas.Width - viewportWidth);
@@ -759,7 +756,7 @@ namespace PhotoCull
             double step = (shift ? 640.0 : Math.Max(240.0, _filmScroll.ViewportWidth * 0.8));
             if (e.Delta > 0)
             {
-                step = 0.0 - step;
+                step = -step;
             }
             _filmScroll.ScrollToHorizontalOffset(_filmScroll.HorizontalOffset + step);
             e.Handled = true;

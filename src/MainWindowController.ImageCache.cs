@@ -55,11 +55,10 @@ namespace PhotoCull
                     for (int j = 0; j < _allPhotos.Count; j++) { if (string.Equals(_allPhotos[j].BaseName, b, StringComparison.OrdinalIgnoreCase)) { found = _allPhotos[j]; break; } }
                     if (found == null) continue;
                     Border thumbBorder = new Border { Width = 86, Height = 86, Margin = new Thickness(0, 0, 6, 6), CornerRadius = new CornerRadius(8), Background = PlaceholderBrush, BorderBrush = IdleBorderBrush, BorderThickness = new Thickness(1), Opacity = 0.6, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = found.FileName };
-                    PhotoItem captured = found;
                     thumbBorder.MouseLeftButtonDown += delegate
                     {
                         HideSelected();
-                        SetTempArchivedByPhoto(captured);
+                        SetTempArchivedByPhoto(found);
                     };
                     chips.Children.Add(thumbBorder);
                     BitmapSource cachedThumb = GetCachedGridThumb(found.JpgPath);
@@ -107,11 +106,10 @@ namespace PhotoCull
                 }
                 if (small == null) return;
                 lock (_cacheLock) { _gridThumbCache[path] = small; }
-                BitmapSource local = small;
                 _window.Dispatcher.BeginInvoke((Action)delegate
                 {
                     if (!_selectedVisible || generation != _selectedGridGeneration) return;
-                    target.Background = MakeBrush(local, Stretch.UniformToFill);
+                    target.Background = MakeBrush(small, Stretch.UniformToFill);
                 });
             });
         }
@@ -155,8 +153,7 @@ namespace PhotoCull
             DoubleAnimation sx = new DoubleAnimation(0.42, TimeSpan.FromMilliseconds(420)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
             DoubleAnimation sy = new DoubleAnimation(0.42, TimeSpan.FromMilliseconds(420)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
             DoubleAnimation fd = new DoubleAnimation(0.15, TimeSpan.FromMilliseconds(420)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn } };
-            Border local = fly;
-            ay.Completed += delegate { _flyLayer.Children.Remove(local); };
+            ay.Completed += delegate { _flyLayer.Children.Remove(fly); };
             translate.BeginAnimation(TranslateTransform.XProperty, ax);
             translate.BeginAnimation(TranslateTransform.YProperty, ay);
             scale.BeginAnimation(ScaleTransform.ScaleXProperty, sx);
@@ -310,11 +307,10 @@ namespace PhotoCull
                         StorePreview(job.Path, bitmap);
                     }
                     if (job.Generation != _folderGeneration) continue;
-                    PreviewJob done = job;
                     _window.Dispatcher.BeginInvoke((Action)delegate
                     {
                         RefreshStageImages();
-                        if (done.Index == _currentIndex)
+                        if (job.Index == _currentIndex)
                         {
                             OpenThumbGate();
                             UpdateStatus();

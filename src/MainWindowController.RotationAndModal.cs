@@ -141,9 +141,7 @@ namespace PhotoCull
             BitmapSource newPreview = null;
             lock (_cacheLock)
             {
-                int cachedNw;
-                if (_nativeWidthCache.TryGetValue(jpg, out cachedNw))
-                    _nativeWidthCache.Remove(jpg);
+                _nativeWidthCache.Remove(jpg);
             }
             ReleaseFull(null);
             _centerHiresPath = null;
@@ -195,9 +193,7 @@ namespace PhotoCull
                     if (style is Style) button.Style = (Style)style;
                     button.MinWidth = 92;
                     button.Margin = new Thickness(10, 0, 0, 0);
-                    int result = b.Result;
-                    Action<int> choice = onChoice;
-                    button.Click += (a, c) => { HideModal(); if (choice != null) choice(result); };
+                    button.Click += (a, c) => { HideModal(); if (onChoice != null) onChoice(b.Result); };
                     _modalButtons.Children.Add(button);
                 }
             }

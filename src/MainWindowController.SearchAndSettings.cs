@@ -37,18 +37,15 @@ public partial class MainWindowController
         _rotateButton.Click += (_, _) => RotateCurrent((Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? -90 : 90);
         foreach (var kv in _zoomSizeButtons)
         {
-            var value = kv.Key;
-            kv.Value.Click += (_, _) => SetZoomMaxPercent(value);
+            kv.Value.Click += (_, _) => SetZoomMaxPercent(kv.Key);
         }
         foreach (var kv in _zoomSpeedButtons)
         {
-            var key = kv.Key;
-            kv.Value.Click += (_, _) => SetZoomSpeed(key);
+            kv.Value.Click += (_, _) => SetZoomSpeed(kv.Key);
         }
         foreach (var kv in _zoomRatioButtons)
         {
-            var key = kv.Key;
-            kv.Value.Click += (_, _) => SetZoomFrameRatio(key);
+            kv.Value.Click += (_, _) => SetZoomFrameRatio(kv.Key);
         }
         _selectedPill.Click += (_, _) => ShowSelected();
         _selectedTabButton.Click += (_, _) => SetSelectedTab(false);
@@ -586,13 +583,12 @@ public partial class MainWindowController
                     continue;
                 }
 
-                var captured = thumb;
                 var tileIndex = i;
                 _ = _window.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (tileIndex < tiles.Count)
                     {
-                        tiles[tileIndex].Source = captured;
+                        tiles[tileIndex].Source = thumb;
                     }
                 }));
             }
