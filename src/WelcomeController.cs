@@ -148,7 +148,7 @@ namespace PhotoCull
             {
                 f.Title = "打开照片（自动扫描所在文件夹）";
                 // 宽松过滤下，按默认过滤只会显示已识别格式；想看全文件就切到"所有文件"
-                f.Filter = "照片 (*.jpg;*.jpeg;*.jpe;*.jfif;*.cr2;*.cr3;*.nef;*.nrw;*.arw;*.sr2;*.srf;*.raf;*.orf;*.rw2;*.raw;*.dng;*.pef;*.srw;*.rwl;*.3fr;*.iiq;*.x3f;*.mef;*.erf;*.mos;*.kdc;*.dcr;*.dcs)|*.jpg;*.jpeg;*.jpe;*.jfif;*.cr2;*.cr3;*.nef;*.nrw;*.arw;*.sr2;*.srf;*.raf;*.orf;*.rw2;*.raw;*.dng;*.pef;*.srw;*.rwl;*.3fr;*.iiq;*.x3f;*.mef;*.erf;*.mos;*.kdc;*.dcr;*.dcs|所有文件 (*.*)|*.*";
+                f.Filter = MainWindowController.PhotoDialogFilter;
                 f.CheckFileExists = false;
                 f.ValidateNames = false;
                 f.DereferenceLinks = false;
