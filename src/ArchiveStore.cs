@@ -61,12 +61,12 @@ namespace PhotoCull
                 string baseName = Path.GetFileNameWithoutExtension(path);
                 if (string.IsNullOrEmpty(baseName)) continue;
 
-                string kind;
-                try { kind = path.Substring(st.DoneRoot.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
-                catch { kind = ""; }
+                string relFile;
+                try { relFile = path.Substring(st.DoneRoot.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); }
+                catch { relFile = ""; }
                 string rel = "";
-                int lastSep = kind.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
-                if (lastSep >= 0) rel = kind.Substring(0, lastSep);
+                int lastSep = relFile.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+                if (lastSep >= 0) rel = relFile.Substring(0, lastSep);
 
                 string destFolder = string.IsNullOrEmpty(rel) ? st.DoneRoot : Path.Combine(st.DoneRoot, rel);
                 // done 根下 → 「done（默认）」；子文件夹里 → 以相对路径为批次名

@@ -435,7 +435,7 @@ namespace PhotoCull {
             cell.Background = System.Windows.Media.Brushes.Transparent;
             cell.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new System.Windows.GridLength(150) });
             cell.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            var thumbDot = new System.Windows.Controls.Border
+            var thumb = new System.Windows.Controls.Border
             {
                 Width = 156,
                 Height = 150,
@@ -446,10 +446,10 @@ namespace PhotoCull {
             System.Windows.Media.Imaging.BitmapSource bs = GetCachedGridThumb(photo.JpgPath);
             if (bs == null) bs = GetCachedThumb(photo.JpgPath);
             if (bs == null) bs = GetCachedPreview(photo.JpgPath);
-            thumbDot.Background = bs != null ? MakeBrush(bs, System.Windows.Media.Stretch.UniformToFill) : PlaceholderBrush;
-            thumbDot.Cursor = System.Windows.Input.Cursors.Hand;
-            thumbDot.MouseLeftButtonDown += (s, e) => { HideSelected(); NavigateToPhoto(photo); };
-            System.Windows.Controls.Grid.SetRow(thumbDot, 0);
+            thumb.Background = bs != null ? MakeBrush(bs, System.Windows.Media.Stretch.UniformToFill) : PlaceholderBrush;
+            thumb.Cursor = System.Windows.Input.Cursors.Hand;
+            thumb.MouseLeftButtonDown += (s, e) => { HideSelected(); NavigateToPhoto(photo); };
+            System.Windows.Controls.Grid.SetRow(thumb, 0);
             var removeButton = new System.Windows.Controls.Button { Content = "×" };
             object removeStyle = _root.TryFindResource("RoundIconButton");
             if (removeStyle is System.Windows.Style) removeButton.Style = (System.Windows.Style)removeStyle;
@@ -460,12 +460,12 @@ namespace PhotoCull {
             System.Windows.Controls.Grid.SetRow(removeButton, 0);
             var name = new System.Windows.Controls.TextBlock { Text = photo.FileName, FontSize = 11, Foreground = MutedBrush, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis, TextAlignment = System.Windows.TextAlignment.Center, Margin = new System.Windows.Thickness(2, 6, 2, 0) };
             System.Windows.Controls.Grid.SetRow(name, 1);
-            cell.Children.Add(thumbDot);
+            cell.Children.Add(thumb);
             cell.Children.Add(removeButton);
             cell.Children.Add(name);
             _selectedGrid.Children.Add(cell);
-            _selectedItems.Add(new SelectedGridItem { Photo = photo, Thumb = thumbDot });
-            if (bs == null) RequestGridThumb(photo.JpgPath, thumbDot, generation);
+            _selectedItems.Add(new SelectedGridItem { Photo = photo, Thumb = thumb });
+            if (bs == null) RequestGridThumb(photo.JpgPath, thumb, generation);
         }
     }
 }

@@ -18,7 +18,7 @@ using PhotoCull.Services;
 namespace PhotoCull
 			{
 				// ===================================================================
-				// MainWindowController — 小企鹅版窗口、状态与 UI 控制。
+				// MainWindowController — 窗口、状态与 UI 控制。
 				// ===================================================================
 				public partial class MainWindowController
 				{
