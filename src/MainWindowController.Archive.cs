@@ -149,7 +149,11 @@ namespace PhotoCull {
                 LoadFolder(dir, target);
                 return;
             }
-        } catch (Exception ex) { AppLog.Error("open-path:" + target, ex); }
+        } catch (Exception ex) {
+            AppLog.Error("open-path:" + target, ex);
+            ShowModal("无法打开文件夹", ex.Message, new[] { new ModalButton { Label = "知道了", Primary = true, Result = 0 } }, null, false);
+            return;
+        }
         ShowModal("找不到路径", "文件夹或照片不存在：\n\n" + target,
                   new[] { new ModalButton { Label = "知道了", Primary = true, Result = 0 } }, null, false);
     }
@@ -283,17 +287,18 @@ namespace PhotoCull {
         // Remember the current photo so it stays on screen after the rescan.
         string keepBase = _viewPhotos.Count > 0 && _currentIndex >= 0 && _currentIndex < _viewPhotos.Count
             ? _viewPhotos[_currentIndex].BaseName : null;
-        if (!summary.DoneFolderFailed && summary.Errors.Count == 0) {
+        if (!summary.DoneFolderFailed) {
             var exceptions = _archiveState.Exceptions;
             for (int i = 0; i < selected.Count; i++) { selected[i].Selected = false; exceptions.Remove(selected[i].BaseName); }
             ArchiveStore.WriteExceptions(_folder, exceptions);
             _archiveState = ArchiveStore.Scan(_folder);
             BuildAllPhotos();
             ApplyManualRotations();
+            // 有文件失败时：没有归档进去的照片保留选择，可以再试一次
+            if (summary.Errors.Count > 0) for (int i = 0; i < selected.Count; i++) if (!selected[i].Archived) selected[i].Selected = true;
             RebuildView(keepBase, false);
         } else {
             // 归档文件夹都建不了时什么也没归档：保留选择，可以换个批次名再试
-            if (!summary.DoneFolderFailed) for (int i = 0; i < selected.Count; i++) selected[i].Selected = false;
             UpdateTop();
         }
         var detail = new System.Text.StringBuilder();
