@@ -50,9 +50,10 @@ namespace PhotoCull
                     return;
                 }
                 BitmapSource bitmap = null;
-                bool stale = generation != _folderGeneration || !IsCurrentPath(path);
+                bool stale = true;
                 try
                 {
+                    stale = generation != _folderGeneration || !IsCurrentPath(path);
                     if (!stale)
                     {
                         int nativeWidth = GetNativeWidth(path);

@@ -337,8 +337,8 @@ namespace PhotoCull
                     return;
                 }
                 BitmapSource bitmap = null;
-                bool skip = generation != _folderGeneration || !IsCurrentPath(path);
-                try { if (!skip) bitmap = ImageLoader.Load(path, HiresWidth); }
+                bool skip = true;
+                try { skip = generation != _folderGeneration || !IsCurrentPath(path); if (!skip) bitmap = ImageLoader.Load(path, HiresWidth); }
                 catch (Exception ex) { AppLog.Error("hires:" + path, ex); }
                 finally { _hiresGate.Release(); }
                 lock (_cacheLock)
