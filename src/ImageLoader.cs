@@ -523,7 +523,11 @@ namespace PhotoCull
                     if (jpeg == null || jpeg.Length < 4096) return null;
                     try
                     {
-                        File.WriteAllBytes(cacheFile, jpeg);
+                        // 先写临时文件再换名：锁外的检查不会读到写了一半的预览
+                        string tempFile = cacheFile + ".tmp";
+                        File.WriteAllBytes(tempFile, jpeg);
+                        if (File.Exists(cacheFile)) File.Delete(cacheFile);
+                        File.Move(tempFile, cacheFile);
                     }
                     catch (Exception we)
                     {
